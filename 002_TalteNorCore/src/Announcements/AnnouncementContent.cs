@@ -1,0 +1,6 @@
+namespace TalteNor.Core.Announcements;
+
+internal sealed record AnnouncementContent(
+    string Title,
+    string Body,
+    string LinkText);

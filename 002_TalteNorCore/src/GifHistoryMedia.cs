@@ -1,0 +1,93 @@
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.Formats;
+using SixLabors.ImageSharp.Processing;
+
+namespace TalteNor.Core;
+
+public static partial class GifHistoryMedia
+{
+    public static bool IsGifPath(string path) =>
+        string.Equals(Path.GetExtension(path), ".gif", StringComparison.OrdinalIgnoreCase);
+
+    public static GifHistoryMetadata Read(string path, CancellationToken token = default)
+    {
+        using var stream = File.OpenRead(path);
+        return Read(stream, token);
+    }
+
+    public static async Task<byte[]> CreateThumbnailPngAsync(
+        string path, int width, int height, CancellationToken token = default)
+    {
+        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(width);
+        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(height);
+        await using var input = File.OpenRead(path);
+        var signature = new byte[6];
+        await input.ReadExactlyAsync(signature, token).ConfigureAwait(false);
+        if (!signature.AsSpan().SequenceEqual("GIF87a"u8) && !signature.AsSpan().SequenceEqual("GIF89a"u8))
+            throw new InvalidDataException("Invalid GIF thumbnail header.");
+        input.Position = 0;
+        var configuration = Configuration.Default.Clone();
+        configuration.MemoryAllocator = SixLabors.ImageSharp.Memory.MemoryAllocator.Create(
+            new SixLabors.ImageSharp.Memory.MemoryAllocatorOptions
+            {
+                MaximumPoolSizeMegabytes = 0,
+                AllocationLimitMegabytes = 128
+            });
+        try
+        {
+            using var image = await Image.LoadAsync(new DecoderOptions
+            {
+                Configuration = configuration,
+                MaxFrames = 1,
+                SkipMetadata = true,
+                TargetSize = new Size(width, height)
+            }, input, token).ConfigureAwait(false);
+            image.Mutate(operation => operation.Resize(new ResizeOptions
+            {
+                Mode = ResizeMode.Max,
+                Size = new Size(width, height)
+            }));
+            using var output = new MemoryStream();
+            await image.SaveAsPngAsync(output, token).ConfigureAwait(false);
+            return output.ToArray();
+        }
+        catch (Exception ex) when (
+            ex is InvalidImageContentException or
+                SixLabors.ImageSharp.Memory.InvalidMemoryOperationException)
+        {
+            throw new InvalidDataException(
+                "GIF thumbnail cannot be decoded within the display budget.", ex);
+        }
+        finally
+        {
+            configuration.MemoryAllocator.ReleaseRetainedResources();
+        }
+    }
+
+    static int Byte(Stream input)
+    {
+        var value = input.ReadByte();
+        if (value < 0) throw new EndOfStreamException();
+        return value;
+    }
+
+    static void SkipBlocks(Stream input, CancellationToken token)
+    {
+        int length;
+        while ((length = Byte(input)) != 0) Skip(input, length, token);
+    }
+
+    static void Skip(Stream input, int length, CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        if (input.CanSeek)
+        {
+            if (input.Length - input.Position < length) throw new EndOfStreamException();
+            input.Seek(length, SeekOrigin.Current);
+            return;
+        }
+        Span<byte> buffer = stackalloc byte[256];
+        for (; length > 0; length -= buffer.Length)
+            input.ReadExactly(buffer[..Math.Min(length, buffer.Length)]);
+    }
+}

@@ -1,0 +1,6 @@
+namespace TalteNor.Core;
+
+public sealed record ImageOverlapMatch(
+    int OverlapRows,
+    double Confidence,
+    int HorizontalOffset = 0);

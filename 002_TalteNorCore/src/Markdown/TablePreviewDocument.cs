@@ -1,0 +1,15 @@
+using Markdig.Extensions.Tables;
+using Markdig.Syntax;
+using Markdig.Syntax.Inlines;
+
+namespace TalteNor.Core.Markdown;
+
+public sealed record TablePreviewCell(int Row, int Column, int RowSpan, int ColumnSpan, string Text);
+
+public sealed class TablePreviewSizeException : InvalidOperationException
+{
+    public TablePreviewSizeException()
+        : base("The table is too large to preview. Keep the source and use a smaller table.")
+    {
+    }
+}

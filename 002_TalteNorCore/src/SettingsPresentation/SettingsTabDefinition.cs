@@ -1,0 +1,5 @@
+namespace TalteNor.Core.SettingsPresentation;
+
+public sealed record SettingsTabDefinition(
+    string Id,
+    string TitleKey);

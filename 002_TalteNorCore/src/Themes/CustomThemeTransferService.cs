@@ -1,0 +1,17 @@
+using System;
+using System.IO;
+
+namespace TalteNor.Core.Themes;
+
+public sealed record CustomThemeImportPlan(
+    CustomThemeDefinition[] Themes,
+    int Added,
+    int Replaced);
+
+public sealed class CustomThemeTransferException(
+    CustomThemeTransferFailure reason,
+    string message,
+    Exception? inner = null) : IOException(message, inner)
+{
+    public CustomThemeTransferFailure Reason { get; } = reason;
+}
