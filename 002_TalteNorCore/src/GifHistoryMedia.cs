@@ -1,5 +1,6 @@
 using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Formats;
+using SixLabors.ImageSharp.Formats.Gif;
+using SixLabors.ImageSharp.Metadata;
 using SixLabors.ImageSharp.Processing;
 
 namespace TalteNor.Core;
@@ -35,13 +36,12 @@ public static partial class GifHistoryMedia
             });
         try
         {
-            using var image = await Image.LoadAsync(new DecoderOptions
+            configuration.ImageFormatsManager.SetDecoder(GifFormat.Instance, new GifDecoder
             {
-                Configuration = configuration,
-                MaxFrames = 1,
-                SkipMetadata = true,
-                TargetSize = new Size(width, height)
-            }, input, token).ConfigureAwait(false);
+                DecodingMode = FrameDecodingMode.First,
+                IgnoreMetadata = true
+            });
+            using var image = await Image.LoadAsync(configuration, input, token).ConfigureAwait(false);
             image.Mutate(operation => operation.Resize(new ResizeOptions
             {
                 Mode = ResizeMode.Max,

@@ -13,8 +13,7 @@ public sealed class StickerAnimationFrameReader : IDisposable
 
     private static PixelImage ReadOther(string path, int frame, CancellationToken cancellation)
     {
-        var options = new SixLabors.ImageSharp.Formats.DecoderOptions { MaxFrames = (uint)Math.Max(1, frame + 1) };
-        using var image = Image.Load<Bgra32>(options, path);
+        using var image = Image.Load<Bgra32>(path);
         if ((long)image.Width * image.Height > 8_388_608 || image.Frames.Count > 128) throw new InvalidDataException("Sticker image exceeds the animation budget.");
         cancellation.ThrowIfCancellationRequested();
         var output = new PixelImage(image.Width, image.Height);

@@ -124,7 +124,7 @@ public sealed partial class StickerAnimationPlayer(long? maximumDecodedFrameByte
         {
             try
             {
-                var lease = await UserEmojiSticker.Lease(token, _cancellation.Token).ConfigureAwait(false);
+                var lease = await UserEmojiStickerStore.Current!.AcquireAsync(token, _cancellation.Token).ConfigureAwait(false) ?? throw new KeyNotFoundException(token);
                 lock (_sync)
                 {
                     _pending.Remove(token);

@@ -56,7 +56,7 @@ public sealed class StickerDocumentAssets : IDisposable
         {
             try
             {
-                var lease = await UserEmojiStickerStore.AcquireAsync(token, _lifetime.Token).ConfigureAwait(false);
+                var lease = await UserEmojiStickerStore.Current!.AcquireAsync(token, _lifetime.Token).ConfigureAwait(false) ?? throw new KeyNotFoundException(token);
                 lock (_sync)
                 {
                     if (_disposed || !_wanted.Contains(token)) { lease.Dispose(); return false; }

@@ -9,6 +9,8 @@ public enum BackupCategory
     File,
     Rebuildable,
     New,
+    Settings,
+    EmojiStickers,
 }
 
 public sealed record BackupFile(BackupCategory Category, string ArchivePath, string SourcePath);

@@ -1,5 +1,3 @@
-using TalteNor.Core.Recovery;
-
 namespace TalteNor.Core.Backups;
 
 public sealed record BackupExportPlan(

@@ -1,6 +1,6 @@
 namespace TalteNor.Core.Markdown;
 
 public sealed record MarkdownAiConfiguration(
-    string Endpoint,
-    string Model,
+    string ApiUrl,
+    string ModelName,
     string ApiKey);

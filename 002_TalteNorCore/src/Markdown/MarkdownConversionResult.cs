@@ -10,4 +10,8 @@ public sealed record MarkdownConversionResult(
     public MarkdownAiFailure AiFailure { get; init; }
 
     public int? AiHttpStatusCode { get; init; }
+
+    public MarkdownConversionMode ConversionMode { get; init; }
+
+    public MarkdownStatistics? Statistics { get; init; }
 }

@@ -19,38 +19,23 @@ public sealed record SettingsThemeDefinition(
     string Selected)
 {
     public TalteNor.Core.Themes.CustomThemePalette ToPalette() =>
-        new(
-            IsDark: IsDark,
-            WindowBackground: Window,
-            FloatingSurface: Window,
-            SettingsSearch: Window,
-            WindowFrame: Window,
-            SidebarBackground: Sidebar,
-            SidePanelBackground: Sidebar,
-            ContentSurface: Panel,
-            GroupedContainer: Panel,
-            TextBox: Input,
-            InputSurface: Input,
-            AccentButton: Accent,
-            AccentSurface: Accent,
-            BorderColor: Border,
-            Divider: Separator,
-            PrimaryText: Text,
-            SecondaryText: SecondaryText,
-            ToolbarText: Text,
-            ToolbarDivider: Separator,
-            ToolbarUnselectedGlyph: IsDark ? Panel : "#151515",
-            ToolbarSelectedGlyph: IsDark ? Text : "#FFFFFF",
-            PrimaryButtonHover: Hover,
-            OnAccentText: AccentForeground,
-            SelectionBorder: Accent,
-            SelectionSurface: Selected,
-            ControlSurfaceHover: Hover,
-            ToolbarSelectedSurface: Selected,
-            ColorSwatchHover: Selected,
-            ControlSurfaceSelected: Selected,
-            ControlSurfaceSelectedText: Text,
-            Highlight: Accent);
+        TalteNor.Core.Themes.CustomThemePaletteBuilder.Create(
+            IsDark,
+            Accent,
+            new TalteNor.Core.Themes.CustomThemeColors
+            {
+                Window = Window,
+                Sidebar = Sidebar,
+                Panel = Panel,
+                Input = Input,
+                Border = Border,
+                Text = Text,
+                SecondaryText = SecondaryText,
+                AccentForeground = AccentForeground,
+                Hover = Hover,
+                Separator = Separator,
+                Selected = Selected
+            });
 }
 
 public static class SettingsThemeCatalog

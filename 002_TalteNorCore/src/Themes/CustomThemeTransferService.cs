@@ -10,7 +10,7 @@ public sealed record CustomThemeImportPlan(
 
 public sealed class CustomThemeTransferException(
     CustomThemeTransferFailure reason,
-    string message,
+    string? message = null,
     Exception? inner = null) : IOException(message, inner)
 {
     public CustomThemeTransferFailure Reason { get; } = reason;

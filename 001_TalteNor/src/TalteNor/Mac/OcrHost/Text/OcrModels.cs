@@ -26,7 +26,7 @@ public sealed record OcrWordRegion(
 public sealed record OcrRecognitionResult(
     bool IsSuccess,
     string Text,
-    string ErrorMessage)
+    string ErrorMessage = "")
 {
     public string? Notice { get; init; }
     public OcrPerformanceDetails? Performance { get; init; }

@@ -1,0 +1,15 @@
+namespace TalteNor.Core.SettingsPresentation;
+
+public enum SettingsPlatform
+{
+    Windows,
+    MacOS,
+}
+
+public enum ToolbarFeatureCategory
+{
+    Annotation,
+    Action,
+    History,
+    Unknown,
+}
