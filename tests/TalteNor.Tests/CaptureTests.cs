@@ -148,6 +148,7 @@ public sealed class CaptureTests
     public void FixedRegionsCropAndWrapABody()
     {
         var initial = Image(40, 100, (x, y) => y < 10 ? (10, 20, 30) : y >= 94 ? (200, 210, 220) : (x, y, 0));
+        for (int i = 0; i < 10 * 40; i += 2) initial.Pixels.AsSpan(i * 4 + 4, 4).Clear(); // transparent odd header columns
         var regions = new ScrollCaptureFixedRegions(initial, 10, 6);
         using var context = new ScrollCaptureContext(0, 100);
         var positioned = context.Extract(initial);
@@ -161,7 +162,7 @@ public sealed class CaptureTests
         Assert.Equal(initial.Pixels, wrapped.Pixels);
         var narrow = regions.Wrap(Image(20, 30, (_, _) => (1, 2, 3)));
         Assert.Equal((20, 5 + 30 + 3), (narrow.Width, narrow.Height));
-        Assert.Equal(new byte[] { 10, 20, 30, 255 }, Pixel(narrow, 19, 4));
+        Assert.Equal(new byte[] { 10, 20, 30, 128 }, Pixel(narrow, 19, 4)); // transparent pixels do not darken the colour
         Assert.Equal(new byte[] { 1, 2, 3, 255 }, Pixel(narrow, 0, 5));
         Assert.Equal(new byte[] { 200, 210, 220, 255 }, Pixel(narrow, 0, 37));
     }
@@ -188,6 +189,12 @@ public sealed class CaptureTests
         Assert.Equal(0, top.Locate(same, 48)!.Value.Shift);
         using var unrelated = new ManualScrollFrame(Viewport(Noise(96, 400, 8), Noise(96, 20, 10), Noise(96, 16, 11), 0));
         Assert.Null(top.Locate(unrelated, 48));
+        // A page with only a few text lines is placed by exact overlap.
+        var lines = Noise(96, 400, 15);
+        var sparse = Image(96, 400, (x, y) => y % 100 is > 60 and < 64 ? (lines.Pixels[(y * 96 + x) * 4], 0, 0) : (255, 255, 255));
+        using var sparseTop = new ManualScrollFrame(sparse.CropRows(0, 200));
+        using var sparseLower = new ManualScrollFrame(sparse.CropRows(50, 200));
+        Assert.Equal(new ManualScrollFrame.Match(50, 1), sparseTop.Locate(sparseLower, 48));
         using var small = new ManualScrollFrame(Noise(96, 100, 12));
         Assert.Null(top.Locate(small, 48));
     }
