@@ -16,6 +16,53 @@ public static partial class GifHistoryMedia
         return Read(stream, token);
     }
 
+    public static GifHistoryMetadata Read(Stream input, CancellationToken token = default)
+    {
+        Span<byte> header = stackalloc byte[13];
+        input.ReadExactly(header);
+        if (!header[..6].SequenceEqual("GIF87a"u8) && !header[..6].SequenceEqual("GIF89a"u8))
+            throw new InvalidDataException("Invalid GIF header.");
+        int width = header[6] | header[7] << 8, height = header[8] | header[9] << 8;
+        if ((header[10] & 0x80) != 0) Skip(input, 3 << ((header[10] & 7) + 1), token);
+        Span<byte> descriptor = stackalloc byte[9];
+        int frames = 0, delay = 0;
+        long duration = 0;
+        while (true)
+        {
+            token.ThrowIfCancellationRequested();
+            switch (Byte(input))
+            {
+                case 0x3B:
+                    return new GifHistoryMetadata(width, height, frames, TimeSpan.FromMilliseconds(duration));
+                case 0x21:
+                    if (Byte(input) == 0xF9)
+                    {
+                        var length = Byte(input);
+                        if (length >= 4)
+                        {
+                            Byte(input);
+                            delay = Byte(input) | Byte(input) << 8;
+                            Skip(input, length - 3, token);
+                        }
+                        else Skip(input, length, token);
+                    }
+                    SkipBlocks(input, token);
+                    break;
+                case 0x2C:
+                    input.ReadExactly(descriptor);
+                    if ((descriptor[8] & 0x80) != 0) Skip(input, 3 << ((descriptor[8] & 7) + 1), token);
+                    Byte(input);
+                    SkipBlocks(input, token);
+                    frames++;
+                    duration += delay * 10L;
+                    delay = 0;
+                    break;
+                default:
+                    throw new InvalidDataException("Invalid GIF block.");
+            }
+        }
+    }
+
     public static async Task<byte[]> CreateThumbnailPngAsync(
         string path, int width, int height, CancellationToken token = default)
     {
