@@ -82,11 +82,11 @@ public sealed class StickerAnimationFrameReader : IDisposable
     // ImageSharp 2.1 cannot decode animated WebP; Skia composites the frame (and the frames it rests on).
     private static PixelImage? ReadAnimatedWebp(string path, int frame, CancellationToken cancellation)
     {
-        Span<byte> header = stackalloc byte[12];
+        Span<byte> header = stackalloc byte[21];
         using (var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
-            if (file.ReadAtLeast(header, 12, false) < 12 || !header[..4].SequenceEqual("RIFF"u8) || !header[8..].SequenceEqual("WEBP"u8)) return null;
+            if (file.ReadAtLeast(header, 21, false) < 21 || !header[..4].SequenceEqual("RIFF"u8) || !header[8..12].SequenceEqual("WEBP"u8) ||
+                !header[12..16].SequenceEqual("VP8X"u8) || (header[20] & 2) == 0) return null;
         using var codec = SKCodec.Create(path) ?? throw new InvalidDataException("Invalid WebP sticker.");
-        if (codec.FrameCount <= 1) return null;
         if ((long)codec.Info.Width * codec.Info.Height > 8_388_608 || codec.FrameCount > 128) throw new InvalidDataException("Sticker image exceeds the animation budget.");
         cancellation.ThrowIfCancellationRequested();
         var info = new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
@@ -94,7 +94,7 @@ public sealed class StickerAnimationFrameReader : IDisposable
         var handle = GCHandle.Alloc(output.Pixels, GCHandleType.Pinned);
         try
         {
-            var result = codec.GetPixels(info, handle.AddrOfPinnedObject(), info.RowBytes, new SKCodecOptions(Math.Clamp(frame, 0, codec.FrameCount - 1)));
+            var result = codec.GetPixels(info, handle.AddrOfPinnedObject(), info.RowBytes, new SKCodecOptions(Math.Clamp(frame, 0, Math.Max(0, codec.FrameCount - 1))));
             if (result != SKCodecResult.Success) throw new InvalidDataException($"WebP sticker frame cannot be decoded: {result}.");
         }
         finally { handle.Free(); }

@@ -15,7 +15,8 @@ public sealed partial class UserEmojiStickerStore
         var id = Hash(bytes);
         try
         {
-            int width, height, repeat = 0;
+            // A still image plays once, so a player showing it goes idle.
+            int width, height, repeat = 1;
             int[] delays = [0];
             if (format == "gif")
             {

@@ -16,7 +16,16 @@ public sealed class StickerTests : IDisposable
     private static readonly PngEncoder Png = new();
     private readonly string _folder = Directory.CreateTempSubdirectory("sticker-tests-").FullName;
 
-    public void Dispose() { UserEmojiStickerStore.Current = null; Directory.Delete(_folder, true); }
+    public void Dispose()
+    {
+        UserEmojiStickerStore.Current = null;
+        // Leases are released in the background: wait for their files before the folder goes.
+        var leases = $"{Path.DirectorySeparatorChar}Leases{Path.DirectorySeparatorChar}";
+        for (var i = 0; i < 200 && Directory.GetFiles(_folder, "*.json", SearchOption.AllDirectories).Any(f => f.Contains(leases)); i++) Thread.Sleep(25);
+        for (var i = 0; ; i++)
+            try { Directory.Delete(_folder, true); return; }
+            catch (IOException) when (i < 40) { Thread.Sleep(25); }
+    }
 
     private string Write(string name, byte[] bytes) { var path = Path.Combine(_folder, name); File.WriteAllBytes(path, bytes); return path; }
     private UserEmojiStickerStore Store(string name = "data") => UserEmojiStickerStore.Open(Path.Combine(_folder, name));
@@ -36,8 +45,8 @@ public sealed class StickerTests : IDisposable
             ("e.webp", AnimatedWebp(30, 20, 3, (Color.Blue, 70), (Color.Red, 130)), Blue),
         };
         var added = await store.ImportAsync(files.Select(file => Write(file.Name, file.Bytes)));
-        Assert.Equal(["a.png png 40x30 [0] r0 p40x30", "b.jpg jpeg 600x300 [0] r0 p256x128", "c.gif gif 4x4 [100,200,300,400] r0 p4x4",
-            "d.webp webp 20x20 [0] r0 p20x20", "e.webp webp 30x20 [70,130] r3 p30x20"],
+        Assert.Equal(["a.png png 40x30 [0] r1 p40x30", "b.jpg jpeg 600x300 [0] r1 p256x128", "c.gif gif 4x4 [100,200,300,400] r0 p4x4",
+            "d.webp webp 20x20 [0] r1 p20x20", "e.webp webp 30x20 [70,130] r3 p30x20"],
             added.Select(s => $"{s.Name} {s.Format} {s.Width}x{s.Height} [{string.Join(',', s.FrameDurationsMilliseconds)}] r{s.RepeatCount} p{s.PreviewWidth}x{s.PreviewHeight}"));
         Assert.Equal(added.Select(item => item.Id), store.Items.Select(item => item.Id));
         for (var i = 0; i < files.Length; i++)
@@ -49,6 +58,7 @@ public sealed class StickerTests : IDisposable
             Assert.Equal((item.PreviewWidth, item.PreviewHeight), (preview.Width, preview.Height));
             Assert.True(Near(files[i].Corner, preview[preview.Width - 1, preview.Height - 1].PackedValue), item.Name);
         }
+        Assert.Equal(Red, Px(StickerAnimationFrames.Read(store.FindOriginalPath(added[4].Token)!, 1), 29, 19));
         Assert.Empty(await store.ImportAsync([Path.Combine(_folder, "a.png")]));
         Assert.Equal(5, store.Items.Count);
     }
@@ -208,6 +218,6 @@ public sealed class StickerTests : IDisposable
         var version = player.Version;
         player.Synchronize([]);
         Assert.Null(player.Frame(items[0].Token));
-        Assert.True(player.Version > version);
+        Assert.True(player.Version > version && !player.Active);
     }
 }
