@@ -121,6 +121,14 @@ public sealed class GifTests : IDisposable
         var png = Write("b.png", StickerImages.Encode(3, 2, Color.Blue, new SixLabors.ImageSharp.Formats.Png.PngEncoder()));
         using var other = new UserEmojiStickerLease(entry with { Format = "png" }, png, png, () => { });
         Assert.Equal(StickerImages.Blue, StickerImages.Px(pool.Read(other, 5), 2, 1));
+        // At most 32 GIF readers stay open; the least recently used goes first.
+        for (var i = 0; i < 32; i++)
+        {
+            var copy = Write($"{i}.gif", Disposals());
+            using var more = new UserEmojiStickerLease(entry, copy, copy, () => { });
+            pool.Read(more, 0);
+        }
+        Assert.Equal(32 * (64 + new FileInfo(path).Length), pool.RetainedBytes);
     }
 
     [Fact]

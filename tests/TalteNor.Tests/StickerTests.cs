@@ -61,6 +61,8 @@ public sealed class StickerTests : IDisposable
         Assert.Equal(Red, Px(StickerAnimationFrames.Read(store.FindOriginalPath(added[4].Token)!, 1), 29, 19));
         Assert.Empty(await store.ImportAsync([Path.Combine(_folder, "a.png")]));
         Assert.Equal(5, store.Items.Count);
+        var many = await Assert.ThrowsAsync<UserEmojiStickerException>(() => store.ImportAsync(Enumerable.Repeat(Path.Combine(_folder, "a.png"), 129)));
+        Assert.Equal(UserEmojiStickerFailure.TooLarge, many.Reason);
     }
 
     [Theory]
@@ -69,6 +71,7 @@ public sealed class StickerTests : IDisposable
     [InlineData("broken", UserEmojiStickerFailure.InvalidImage)]
     [InlineData("wide", UserEmojiStickerFailure.TooLarge)]
     [InlineData("gif", UserEmojiStickerFailure.InvalidImage)]
+    [InlineData("webp", UserEmojiStickerFailure.InvalidImage)]
     public async Task ImportAsync_RejectsBadFiles(string kind, UserEmojiStickerFailure reason)
     {
         var bytes = kind switch
@@ -77,7 +80,8 @@ public sealed class StickerTests : IDisposable
             "text" => "hello"u8.ToArray(),
             "broken" => Encode(4, 4, Color.Red, Png)[..40],
             "wide" => Encode(4097, 1, Color.Red, Png),
-            _ => GifTests.Disposals()[..^8],
+            "gif" => GifTests.Disposals()[..^8],
+            _ => [.. AnimatedWebp(2, 2, 0, (Color.Red, 10)), 0],
         };
         var store = Store();
         var error = await Assert.ThrowsAsync<UserEmojiStickerException>(() => store.ImportAsync([Write("x", bytes)]));
@@ -193,7 +197,7 @@ public sealed class StickerTests : IDisposable
         var store = Store();
         UserEmojiStickerStore.Current = store;
         var gif = Gif(40, 40, 0, new(0, 0, 40, 40, 1, 5, 0), new(0, 0, 40, 40, 1, 5, 1), new(0, 0, 40, 40, 1, 5, 2));
-        var items = await store.ImportAsync([Write("a.gif", gif), Write("b.png", Encode(300, 300, Color.Red, Png))]);
+        var items = await store.ImportAsync([Write("a.gif", gif), Write("b.png", Encode(300, 300, Color.Red, Png)), Write("c.png", Encode(2, 2, Color.Red, Png))]);
         using var player = new StickerAnimationPlayer(65_536);
         var ready = 0;
         player.Ready += (_, _) => Interlocked.Increment(ref ready);
@@ -219,5 +223,13 @@ public sealed class StickerTests : IDisposable
         player.Synchronize([]);
         Assert.Null(player.Frame(items[0].Token));
         Assert.True(player.Version > version && !player.Active);
+
+        // A sticker whose original no longer decodes fails once and is not retried.
+        File.WriteAllBytes(store.FindOriginalPath(items[2].Token)!, "broken"u8.ToArray());
+        var before = ready;
+        player.Synchronize([(items[2].Token, 16)]);
+        await Until(() => ready > before && !player.Active);
+        Assert.True(ready > before && !player.Active);
+        Assert.Null(player.Frame(items[2].Token));
     }
 }
