@@ -83,12 +83,11 @@ public static partial class GifHistoryMedia
             });
         try
         {
-            configuration.ImageFormatsManager.SetDecoder(GifFormat.Instance, new GifDecoder
+            using var image = new GifDecoder
             {
                 DecodingMode = FrameDecodingMode.First,
                 IgnoreMetadata = true
-            });
-            using var image = await Image.LoadAsync(configuration, input, token).ConfigureAwait(false);
+            }.Decode(configuration, input, token);
             image.Mutate(operation => operation.Resize(new ResizeOptions
             {
                 Mode = ResizeMode.Max,

@@ -212,6 +212,7 @@ public sealed class GifTests : IDisposable
         var thumbnail = await GifHistoryMedia.CreateThumbnailPngAsync(Write("t.gif", StickerImages.Gif(8, 4, 0, new StickerImages.Frame(0, 0, 8, 4, 0, 0, 1))), 2, 2);
         using var image = Image.Load<Rgba32>(thumbnail);
         Assert.Equal((2, 1, new Rgba32(0, 255, 0)), (image.Width, image.Height, image[1, 0]));
+        using (var animation = Image.Load(bytes)) Assert.Equal(4, animation.Frames.Count);
         await Assert.ThrowsAsync<InvalidDataException>(() => GifHistoryMedia.CreateThumbnailPngAsync(Write("p.gif", StickerImages.Webp(2, 2, Color.Red)), 2, 2));
     }
 }
