@@ -192,6 +192,7 @@ public class MarkdownTests
     [InlineData("ftp://127.0.0.1/v1", "sk-test")]
     [InlineData("127.0.0.1:8080", "sk-test")]
     [InlineData("http://127.0.0.1:8080/v1", "")]
+    [InlineData("http://127.0.0.1:8080/v1", "   ")]
     public async Task EnhanceAsync_RefusesUnsafeRequestWithoutSending(string url, string key)
     {
         var (result, server) = await Enhance(() => Reply("## Shopping\n\n- milk\n- eggs"), url, key);

@@ -5,7 +5,7 @@ public static class SecretText
     /// <summary>Hands a stored key out as memory so callers copy it only where it is sent.</summary>
     public static bool TryAsSpan(this string? secret, out ReadOnlyMemory<char> key)
     {
-        key = string.IsNullOrEmpty(secret) ? ReadOnlyMemory<char>.Empty : secret.AsMemory();
+        key = string.IsNullOrWhiteSpace(secret) ? ReadOnlyMemory<char>.Empty : secret.AsMemory();
         return !key.IsEmpty;
     }
 }
