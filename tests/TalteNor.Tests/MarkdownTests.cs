@@ -138,6 +138,14 @@ public class MarkdownTests
     }
 
     [Fact]
+    public void Statistics_CountWhatMarkdigParses()
+    {
+        var markdown = "# Title\n#tag\n\n1) one\n2) two\n\n| a | b |\n| --- | --- |\n| 1 | 2 |\n\n```\ncode\n```\n\n$$\nx\n$$\n";
+
+        Assert.Equal(new MarkdownStatistics(86, 13, 1, 2, 2, 1), MarkdownStatistics.Compute(markdown));
+    }
+
+    [Fact]
     public async Task EnhanceAsync_RefusesAnswerThatChangesTheText()
     {
         var (result, _) = await Enhance(() => Reply("## Shopping\n\n- milk\n- bread"));

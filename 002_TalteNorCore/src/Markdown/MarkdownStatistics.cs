@@ -1,3 +1,7 @@
+using Markdig.Extensions.Mathematics;
+using Markdig.Extensions.Tables;
+using Markdig.Syntax;
+
 namespace TalteNor.Core.Markdown;
 
 public sealed record MarkdownStatistics(
@@ -10,30 +14,13 @@ public sealed record MarkdownStatistics(
 {
     public static MarkdownStatistics Compute(string markdown)
     {
-        int lines = 0, headings = 0, listItems = 0, tableRows = 0, fences = 0;
-        var inCode = false;
-        foreach (var raw in markdown.Replace("\r\n", "\n").Split('\n'))
-        {
-            var line = raw.TrimStart();
-            if (line.Length == 0)
-            {
-                continue;
-            }
-
-            lines++;
-            if (line.StartsWith("```", StringComparison.Ordinal) || line.StartsWith("~~~", StringComparison.Ordinal))
-            {
-                inCode = !inCode;
-                if (inCode) fences++;
-                continue;
-            }
-
-            if (inCode) continue;
-            if (line.StartsWith('#')) headings++;
-            else if (line.StartsWith("- ", StringComparison.Ordinal) || line.StartsWith("* ", StringComparison.Ordinal) || line.StartsWith("+ ", StringComparison.Ordinal) || (line.IndexOf(". ", StringComparison.Ordinal) is > 0 and var dot && line[..dot].All(char.IsAsciiDigit))) listItems++;
-            else if (line.StartsWith('|')) tableRows++;
-        }
-
-        return new(markdown.Length, lines, headings, listItems, tableRows, fences);
+        var document = MarkdownPreview.Parse(markdown);
+        return new(
+            markdown.Length,
+            markdown.Replace("\r\n", "\n").Split('\n').Count(line => !string.IsNullOrWhiteSpace(line)),
+            document.Descendants<HeadingBlock>().Count(),
+            document.Descendants<ListItemBlock>().Count(),
+            document.Descendants<TableRow>().Count(),
+            document.Descendants<CodeBlock>().Count(block => block is not MathBlock));
     }
 }
