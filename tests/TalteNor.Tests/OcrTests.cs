@@ -47,23 +47,45 @@ public sealed class OcrTests : IDisposable
         Assert.True(performance.GetProperty("RecognitionMilliseconds").GetDouble() > 0);
     }
 
+    [Fact]
+    public async Task HostReadsChineseLinesAndVerticalColumnTopToBottom()
+    {
+        using var png = SKBitmap.Decode(Path.Combine(AppContext.BaseDirectory, "Data", "chinese.png"));
+        using var bitmap = png.Copy(SKColorType.Bgra8888);
+        var path = Path.Combine(folder, "chinese.bgra");
+        await MacOcrPixelTransfer.WriteAsync(path, bitmap.Width, bitmap.Height, bitmap.RowBytes, bitmap.Bytes, CancellationToken.None);
+
+        var (code, json) = RunHost(path);
+
+        Assert.Equal(0, code);
+        Assert.Equal(["竖排文字测试", "截图工具设置", "文字识别结果：第一行中文", "Total 42.50元，共三件"],
+            json.GetProperty("Text").GetString()!.Split(Environment.NewLine));
+        Assert.Equal(JsonValueKind.Null, json.GetProperty("Notice").ValueKind);
+        Assert.Equal(OcrRunner.ModelName, json.GetProperty("Performance").GetProperty("ModelName").GetString());
+    }
+
     [Theory]
     [InlineData("SCBGRA02", 4, 64, "OCR 像素头无效。")]
     [InlineData("SCBGRA01", 4, 60, "OCR 像素数据长度不匹配。")]
     [InlineData("SCBGRA01", 0, 64, "OCR 像素尺寸超过安全范围。")]
+    [InlineData("missing", 0, 0, "无法打开像素文件：")]
+    [InlineData("folder", 0, 0, "无法打开像素文件：")]
     public void HostRejectsPixelFileThatDecodeRejects(string magic, int width, int payload, string message)
     {
         var header = MacOcrPixelTransfer.Header(4, 4, 16);
         System.Text.Encoding.ASCII.GetBytes(magic).CopyTo(header, 0);
         BitConverter.GetBytes(width).CopyTo(header, 8);
         var path = Path.Combine(folder, "bad.bgra");
-        File.WriteAllBytes(path, [.. header, .. new byte[payload]]);
+        if (magic == "folder") Directory.CreateDirectory(path);
+        else if (magic != "missing") File.WriteAllBytes(path, [.. header, .. new byte[payload]]);
 
         var (code, json) = RunHost(path);
 
-        Assert.NotEqual(0, code);
+        Assert.Equal(1, code);
         Assert.False(json.GetProperty("IsSuccess").GetBoolean());
-        Assert.Equal(message, json.GetProperty("ErrorMessage").GetString());
+        var error = json.GetProperty("ErrorMessage").GetString()!;
+        if (magic.StartsWith("SCBGRA")) Assert.Equal(message, error);
+        else Assert.StartsWith(message, error);
     }
 
     [Theory]

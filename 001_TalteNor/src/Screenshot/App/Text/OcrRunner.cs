@@ -19,7 +19,10 @@ internal sealed record OcrLanguageLineReading(
 
 internal sealed class OcrRunner : IDisposable
 {
-    internal const string ModelName = "PP-OCRv5 Latin";
+    internal const string ModelName = "PP-OCRv4 Chinese";
+
+    // The primary recognizer ships in models/ and is copied beside the bundled detector and classifier.
+    private const string RecognitionModel = "ch_PP-OCRv4_rec_infer.onnx", RecognitionKeys = "ppocr_keys_v1.txt";
 
     // Supplementary recognizers are used only when their files lie beside the bundled models.
     private static readonly (OcrLanguageScript Script, string Model, string Keys)[] Supplements =
@@ -46,8 +49,8 @@ internal sealed class OcrRunner : IDisposable
         {
             DetModelPath = Path.Combine(modelDirectory, Path.GetFileName(models.DetModelPath)),
             ClsModelPath = Path.Combine(modelDirectory, Path.GetFileName(models.ClsModelPath)),
-            RecModelPath = Path.Combine(modelDirectory, Path.GetFileName(models.RecModelPath)),
-            KeysPath = Path.Combine(modelDirectory, Path.GetFileName(models.KeysPath))
+            RecModelPath = Path.Combine(modelDirectory, RecognitionModel),
+            KeysPath = Path.Combine(modelDirectory, RecognitionKeys)
         }, threads);
         foreach (var (script, model, keys) in Supplements)
         {

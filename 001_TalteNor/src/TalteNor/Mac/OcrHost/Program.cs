@@ -17,10 +17,19 @@ internal static class Program
         : Write(Console.Out, OcrRecognitionResult.Failure("用法：TalteNor <像素文件>"), 2);
 
     // Reads a pixel file written by MacOcrPixelTransfer.WriteAsync, prints the result as JSON and
-    // returns the exit code: 0, or 1 for a file whose header Decode rejects.
+    // returns the exit code: 0, or 1 for a file that cannot be opened or whose header Decode rejects.
     internal static int Run(string path, TextWriter output, CancellationToken token = default)
     {
-        using var stream = File.OpenRead(path);
+        FileStream file;
+        try
+        {
+            file = File.OpenRead(path);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            return Write(output, OcrRecognitionResult.Failure($"无法打开像素文件：{error.Message}"), 1);
+        }
+        using var stream = file;
         var header = new byte[MacOcrPixelTransfer.HeaderBytes];
         var read = stream.ReadAtLeast(header, header.Length, throwOnEndOfStream: false);
         (int Width, int Height, int Stride) size;
