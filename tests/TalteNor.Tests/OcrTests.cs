@@ -124,6 +124,9 @@ public sealed class OcrTests : IDisposable
         Assert.Equal(OcrLanguageRecovery.RecoveredNotice, merged.Notice);
         var cyrillic = OcrLanguageRecovery.Merge(primary, [new OcrLanguageLineReading(candidate, Line("Привет", 0.95f), OcrLanguageScript.Cyrillic)]);
         Assert.Equal(OcrLanguageRecovery.CyrillicRecoveredNotice, cyrillic.Notice);
+        // A recovered line without primary regions, directly above another recovered line, is inserted before it.
+        var above = new OcrLanguageLineReading(new OcrLanguageLineCandidate(new SKRectI(7, 40, 213, 48), [], 4), Line("반갑습니다", 0.95f), OcrLanguageScript.Korean);
+        Assert.Equal("Hello\n반갑습니다\n안녕하세요\nWorld", OcrLanguageRecovery.Merge(primary, [above, korean]).Text);
         // A doubtful reading is not merged.
         Assert.Same(primary, OcrLanguageRecovery.Merge(primary, [korean with { Reading = Line("안녕하세요", 0.5f) }]));
 
