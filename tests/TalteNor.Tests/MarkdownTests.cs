@@ -314,6 +314,10 @@ public class MarkdownTests
         Assert.False(intoCovered.HasMergedCells);
         Assert.Equal("X", intoCovered.Cells[1].Text);
         Assert.True(table.WithTsv("a\tb").StructureChanged);
+        // A row with fewer tabs than the widest row is padded, so unchanged text keeps its merge.
+        var ragged = TablePreviewDocument.FromClipboardHtml("<table><tr><td colspan=2>A</td></tr><tr><td>b</td><td>c</td></tr></table>", "A\nb\tc").WithTsv("A\nb\tc");
+        Assert.False(ragged.StructureChanged);
+        Assert.True(ragged.HasMergedCells);
     }
 
     [Fact]

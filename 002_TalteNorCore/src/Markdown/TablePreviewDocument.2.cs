@@ -130,7 +130,7 @@ public sealed partial record TablePreviewDocument(
     {
         ArgumentNullException.ThrowIfNull(tsv);
         var matrix = ParseTsv(tsv);
-        if (matrix.Length != RowCount || !matrix.All(row => row.Length == ColumnCount))
+        if (matrix.Length != RowCount || matrix.Max(static row => row.Length) != ColumnCount)
         {
             return Rectangle(matrix) with { StructureChanged = true };
         }
