@@ -260,7 +260,7 @@ public static partial class TextImageEdits
                 long[] sum = new long[4];
                 for (int y = interiorTop; y <= interiorBottom; y++)
                     for (int x = interiorLeft; x <= interiorRight; x++)
-                        if (ink[y * width + x] != 0)
+                        if (componentPixels.Contains(y * width + x))
                             for (int channel = 0; channel < 4; channel++)
                                 sum[channel] += source.Pixels[(box.Y + y) * source.Stride + (box.X + x) * 4 + channel];
                 bool nonUniform = false;
