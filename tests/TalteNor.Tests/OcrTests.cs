@@ -124,9 +124,10 @@ public sealed class OcrTests : IDisposable
         Assert.Equal(OcrLanguageRecovery.RecoveredNotice, merged.Notice);
         var cyrillic = OcrLanguageRecovery.Merge(primary, [new OcrLanguageLineReading(candidate, Line("Привет", 0.95f), OcrLanguageScript.Cyrillic)]);
         Assert.Equal(OcrLanguageRecovery.CyrillicRecoveredNotice, cyrillic.Notice);
-        // A recovered line without primary regions, directly above another recovered line, is inserted before it.
-        var above = new OcrLanguageLineReading(new OcrLanguageLineCandidate(new SKRectI(7, 40, 213, 48), [], 4), Line("반갑습니다", 0.95f), OcrLanguageScript.Korean);
-        Assert.Equal("Hello\n반갑습니다\n안녕하세요\nWorld", OcrLanguageRecovery.Merge(primary, [above, korean]).Text);
+        // Recovered lines without primary regions, directly above another recovered line, are inserted before it in order.
+        var above = new OcrLanguageLineReading(new OcrLanguageLineCandidate(new SKRectI(7, 40, 213, 44), [], 4), Line("반갑습니다", 0.95f), OcrLanguageScript.Korean);
+        var next = above with { Candidate = new OcrLanguageLineCandidate(new SKRectI(7, 44, 213, 48), [], 4), Reading = Line("감사합니다", 0.95f) };
+        Assert.Equal("Hello\n반갑습니다\n감사합니다\n안녕하세요\nWorld", OcrLanguageRecovery.Merge(primary, [above, next, korean]).Text);
         // A doubtful reading is not merged.
         Assert.Same(primary, OcrLanguageRecovery.Merge(primary, [korean with { Reading = Line("안녕하세요", 0.5f) }]));
 

@@ -355,7 +355,8 @@ internal static class OcrLanguageRecovery
             edits.Add((indices.Min(index => offsets[index].Start), indices.Max(index => offsets[index].End), text));
         }
         var result = primary.Text;
-        foreach (var edit in edits.OrderByDescending(edit => edit.Start).ThenByDescending(edit => edit.End))
+        // At one offset the replacement goes first, then the insertions from last to first, so they keep their order.
+        foreach (var edit in edits.AsEnumerable().Reverse().OrderByDescending(edit => edit.Start).ThenByDescending(edit => edit.End))
             result = result[..edit.Start] + edit.Text + result[edit.End..];
         return result;
     }
