@@ -35,7 +35,7 @@ public static partial class MarkdownConverter
             .GroupBy(line => CollapseWhitespace(line.Text))
             .Where(group => group.Count() == 1)
             .ToDictionary(group => group.Key, group => group.Single());
-        var hasHeadings = false;
+        var inferredStructure = false;
         var output = new StringBuilder(text.Length + sourceLines.Length * 4);
         string? openFence = null;
         var displayMath = false;
@@ -83,7 +83,7 @@ public static partial class MarkdownConverter
 
             if (headingLines.TryGetValue(CollapseWhitespace(raw), out var lineSize) && validLines.Length >= 3)
             {
-                hasHeadings = true;
+                inferredStructure = true;
                 var level = lineSize >= bodySize * 1.9 ? 1 : 2;
                 if (output.Length > 0 && !EndsWithBlankLine(output))
                     output.Append('\n');
@@ -96,7 +96,7 @@ public static partial class MarkdownConverter
             var bullet = BulletRegex().Match(raw);
             if (bullet.Success)
             {
-                hasHeadings = true;
+                inferredStructure = true;
                 AppendLine(output, bullet.Groups[1].Value + "- " + EscapePlainText(bullet.Groups[2].Value), index, sourceLines.Length);
                 continue;
             }
@@ -109,7 +109,7 @@ public static partial class MarkdownConverter
                 validLines.Length > 0,
                 bodySize))
             {
-                hasHeadings = true;
+                inferredStructure = true;
                 AppendLine(output, middleDotBullet.Groups[1].Value + "- " + EscapePlainText(middleDotBullet.Groups[2].Value), index, sourceLines.Length);
                 continue;
             }
@@ -129,7 +129,7 @@ public static partial class MarkdownConverter
                 if (index < sourceLines.Length)
                     output.Append("\n\n");
                 index--;
-                hasHeadings = true;
+                inferredStructure = true;
                 continue;
             }
 
@@ -140,9 +140,9 @@ public static partial class MarkdownConverter
         }
 
         var notices = new List<MarkdownNotice>();
-        if (hasHeadings)
+        if (inferredStructure)
             notices.Add(MarkdownNotice.InferredStructure);
-        if (!hasHeadings && !sourceLines.Any(line => ExplicitMarkdownRegex().IsMatch(line)))
+        if (!inferredStructure && !sourceLines.Any(line => ExplicitMarkdownRegex().IsMatch(line)))
             notices.Add(MarkdownNotice.PlainTextStructure);
         return new(text, output.ToString(), notices, false);
     }

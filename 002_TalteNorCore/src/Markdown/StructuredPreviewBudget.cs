@@ -24,9 +24,9 @@ public static class StructuredPreviewBudget
         ArgumentNullException.ThrowIfNull(table);
         var limit = Limit(currentAvailableMemory);
         if (table.RowCount < 0 || table.ColumnCount < 0) throw new StructuredPreviewSizeException();
-        var largestAxis = (long)table.RowCount + table.ColumnCount;
-        var representation = (long)table.RowCount * table.ColumnCount;
-        if (largestAxis > limit || representation > (limit - largestAxis) / 4 || table.Cells.Count > representation)
+        var rowsPlusColumns = (long)table.RowCount + table.ColumnCount;
+        var gridCells = (long)table.RowCount * table.ColumnCount;
+        if (rowsPlusColumns > limit || gridCells > (limit - rowsPlusColumns) / 4 || table.Cells.Count > gridCells)
         {
             throw new StructuredPreviewSizeException();
         }

@@ -85,12 +85,12 @@ public sealed partial record TablePreviewDocument(
                     {
                         return fallback;
                     }
-                    for (var oldRow = rowIndex; oldRow < rowIndex + rowSpan; oldRow++)
+                    for (var coveredRow = rowIndex; coveredRow < rowIndex + rowSpan; coveredRow++)
                     {
-                        for (var oldColumn = column; oldColumn < column + columnSpan; oldColumn++)
+                        for (var coveredColumn = column; coveredColumn < column + columnSpan; coveredColumn++)
                         {
-                            if ((oldRow != rowIndex || oldColumn != column) &&
-                                !string.IsNullOrWhiteSpace(Value(rows, oldRow, oldColumn)))
+                            if ((coveredRow != rowIndex || coveredColumn != column) &&
+                                !string.IsNullOrWhiteSpace(Value(rows, coveredRow, coveredColumn)))
                             {
                                 return fallback;
                             }
