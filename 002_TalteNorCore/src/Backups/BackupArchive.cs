@@ -140,8 +140,7 @@ public static class BackupArchive
                 {
                     token.ThrowIfCancellationRequested();
                     CheckLink(entry, checkedPaths);
-                    bool isDirectory = Directory.Exists(entry);
-                    if (isDirectory)
+                    if (Directory.Exists(entry))
                     {
                         if (directory.Recursive) stack.Push(entry);
                         continue;

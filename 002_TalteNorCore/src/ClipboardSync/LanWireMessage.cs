@@ -1,6 +1,3 @@
-using System.Net.Sockets;
-using System.Text.Json;
-
 namespace TalteNor.Core.ClipboardSync;
 
 internal sealed record LanWireMessage
