@@ -109,7 +109,7 @@ public sealed class GifAnimationSource
                     var length = bytes[position++];
                     Require(bytes, position, length);
                     var application = bytes.AsSpan(position, length);
-                    var animext = application.SequenceEqual("NETSCAPE2.0"u8) || application.SequenceEqual("ANIMEXTS1.0"u8);
+                    var isAnimationExtension = application.SequenceEqual("NETSCAPE2.0"u8) || application.SequenceEqual("ANIMEXTS1.0"u8);
                     position += length;
                     while (true)
                     {
@@ -118,7 +118,7 @@ public sealed class GifAnimationSource
                         var block = bytes[position++];
                         if (block == 0) break;
                         Require(bytes, position, block);
-                        if (animext && block >= 3 && bytes[position] == 1) repeat = U16(bytes, position + 1);
+                        if (isAnimationExtension && block >= 3 && bytes[position] == 1) repeat = U16(bytes, position + 1);
                         position += block;
                     }
                 }
@@ -181,10 +181,10 @@ public sealed class GifAnimationSource
     {
         ArgumentOutOfRangeException.ThrowIfNegative(index);
         if (index >= Frames.Count) throw new ArgumentOutOfRangeException(nameof(index));
-        var segment = _segments[index].Offset;
-        var flags = _bytes[segment + 9];
+        var segmentOffset = _segments[index].Offset;
+        var flags = _bytes[segmentOffset + 9];
         var localTableLength = (flags & 0x80) != 0 ? 3 * (1 << ((flags & 7) + 1)) : 0;
-        var tableStart = localTableLength > 0 ? segment + 10 : 13;
+        var tableStart = localTableLength > 0 ? segmentOffset + 10 : 13;
         var tableLength = localTableLength > 0 ? localTableLength : _globalColorTableLength;
         var color = BackgroundIndex * 3;
         return color + 3 <= tableLength ? new(_bytes[tableStart + color], _bytes[tableStart + color + 1], _bytes[tableStart + color + 2], 255) : default;

@@ -33,8 +33,7 @@ public sealed class StickerDocumentAssets : IDisposable
         {
             if (_disposed) return Task.FromResult(false);
             _wanted.Add(token);
-            var pending = Start(token, true);
-            return pending.WaitAsync(cancellation);
+            return Start(token, true).WaitAsync(cancellation);
         }
     }
 

@@ -65,7 +65,7 @@ public sealed partial class UserEmojiStickerStore
     {
         var folder = Path.GetFullPath(workspace); CheckPath(folder);
         if (!Directory.Exists(folder)) throw new DirectoryNotFoundException(folder);
-        using var lease = await EnterAsync(token).ConfigureAwait(false);
+        using var gate = await EnterAsync(token).ConfigureAwait(false);
         var manifest = ReadManifest();
         if (PruneRetired(manifest)) WriteManifest(manifest); else PublishSnapshot(manifest);
         var files = new List<BackupFile>();
@@ -118,7 +118,7 @@ public sealed partial class UserEmojiStickerStore
         string archivePath, CancellationToken token = default) => Task.Run(async () =>
     {
         CheckPath(archivePath); EnsureRoot();
-        var stage2 = NewStage();
+        var stage = NewStage();
         try
         {
             using var archive = ZipFile.OpenRead(archivePath);
@@ -167,7 +167,7 @@ public sealed partial class UserEmojiStickerStore
                 if (Hash(originalData) != currentItem.Id || Hash(preview) != currentItem.PreviewSha256 ||
                     Format(preview) != "png") throw new UserEmojiStickerException(
                         UserEmojiStickerFailure.InvalidArchive);
-                var result = await PrepareAsync(originalData, currentItem.Name, stage2, token).ConfigureAwait(false);
+                var result = await PrepareAsync(originalData, currentItem.Name, stage, token).ConfigureAwait(false);
                 var entry = result.Entry;
                 if (entry.Format != currentItem.Format || entry.Width != currentItem.Width ||
                     entry.Height != currentItem.Height || entry.FrameCount != currentItem.FrameCount ||
@@ -184,7 +184,7 @@ public sealed partial class UserEmojiStickerStore
         }
         catch (Exception exception) when (exception is JsonException or InvalidDataException or OverflowException)
         { throw new UserEmojiStickerException(UserEmojiStickerFailure.InvalidArchive, archivePath, exception); }
-        finally { CleanStage(stage2); }
+        finally { CleanStage(stage); }
 
         async Task<byte[]> ReadEntryBytesAsync(ZipArchiveEntry entry, long maximum)
         {
