@@ -22,7 +22,7 @@ internal sealed partial class ManualScrollFrame
   // lastRows track the span of current rows that support each shift.
   int[]votes=new int[Height*2-1],uniqueVotes=new int[votes.Length],firstRows=
    Enumerable.Repeat(int.MaxValue,votes.Length).ToArray(),lastRows=new int[votes.Length];
-  foreach(int band in Enumerable.Range(0,8))
+  foreach(int band in Enumerable.Range(0,BandCount))
   {
    var candidatesByHash=new Dictionary<ulong,List<int>>();
    var occurrences=new Dictionary<ulong,int>();
@@ -103,7 +103,7 @@ internal sealed partial class ManualScrollFrame
   // counts only where either frame has a horizontal step of at least 18, and it matches if the
   // frames differ there by at most 24.
   int tilesPerBand=(maximumY-minimumY+23)/24;
-  var evidence=new TileEvidence[BandCount*tilesPerBand];int failingSourceBands=0;
+  var evidence=new TileEvidence[BandCount*tilesPerBand];int matchingBand0Tiles=0;
   for(int band=0;band<BandCount;band++)
   {
    int minimumX=band*right/BandCount,maximumX=(band+1)*right/BandCount;
@@ -113,19 +113,19 @@ internal sealed partial class ManualScrollFrame
     for(int y=startY;y<Math.Min(maximumY-1,startY+24);y+=2)
      for(int x=minimumX;x<maximumX-1;x+=2)
      {
-      int currentPixel=((y+shift)*Width+x)*4,candidatePixel=(y*Width+x)*4;
-      bool edge=Difference(_pixels,currentPixel,_pixels,currentPixel+4)>=18||
-       Difference(current._pixels,candidatePixel,
-        current._pixels,candidatePixel+4)>=18;
+      int previousPixel=((y+shift)*Width+x)*4,currentPixel=(y*Width+x)*4;
+      bool edge=Difference(_pixels,previousPixel,_pixels,previousPixel+4)>=18||
+       Difference(current._pixels,currentPixel,
+        current._pixels,currentPixel+4)>=18;
       if(!edge)continue;edges++;
-      if(Difference(_pixels,currentPixel,current._pixels,candidatePixel)<=24)matching++;
+      if(Difference(_pixels,previousPixel,current._pixels,currentPixel)<=24)matching++;
      }
     evidence[band*tilesPerBand+tile]=new(edges,matching);
     // Counts band-0 tiles with at least 8 edges that match at least 94%.
-    if(band==0&&edges>=8&&matching>=edges*.94)failingSourceBands++;
+    if(band==0&&edges>=8&&matching>=edges*.94)matchingBand0Tiles++;
    }
   }
-  double weights=0,matching2=0;int edges2=0,badBands=0,consistentBands=0;
+  double weights=0,weightedMatching=0;int totalEdges=0,innerConsistentTiles=0,consistentTiles=0;
   int firstConsistentTile=int.MaxValue,lastConsistentTile=0;
   for(int band=0;band<BandCount;band++)
   {
@@ -137,32 +137,32 @@ internal sealed partial class ManualScrollFrame
    }
    // Leaves out bands 6 and 7 when 80% of their tiles mismatch while band 0 has well-matching
    // tiles for at least 65% of the tile count.
-   if(band>=6&&badTiles>=tilesPerBand*.8&&failingSourceBands>=tilesPerBand*.65)continue;
+   if(band>=6&&badTiles>=tilesPerBand*.8&&matchingBand0Tiles>=tilesPerBand*.65)continue;
    for(int tile=0;tile<tilesPerBand;tile++)
    {
     var item=evidence[band*tilesPerBand+tile];
     if(item.Edges<8)continue;
     // Each tile with at least 8 edges joins a weighted average, weighted by its edge count capped
     // at 32.
-    int weight=Math.Min(32,item.Edges);edges2+=item.Edges;weights+=weight;matching2+=weight*item.Score;
+    int weight=Math.Min(32,item.Edges);totalEdges+=item.Edges;weights+=weight;weightedMatching+=weight*item.Score;
     if(item.Score>=.94)
     {
-     // consistentBands counts well-matching tiles in any band, and badBands counts those in bands
-     // 1 to 6.
-     consistentBands++;if(band>0&&band<BandCount-1)badBands++;
+     // consistentTiles counts well-matching tiles in any band, and innerConsistentTiles counts
+     // those in bands 1 to 6.
+     consistentTiles++;if(band>0&&band<BandCount-1)innerConsistentTiles++;
      firstConsistentTile=Math.Min(firstConsistentTile,tile*24);
      lastConsistentTile=Math.Max(lastConsistentTile,tile*24);
     }
    }
   }
-  if(edges2<64||weights==0)return 0;
-  double renderedScore=matching2/weights;
+  if(totalEdges<64||weights==0)return 0;
+  double renderedScore=weightedMatching/weights;
   if(renderedScore>=.94)return renderedScore;
   int requiredTextSpan=Math.Min(96,(maximumY-minimumY)/3);
   // A score of at least 0.65 still passes when six tiles match well, two of them in inner bands,
   // spread over min(96, a third of the rows). The result maps to just under 0.94..0.97, so 0.80
   // becomes 0.955.
-  return renderedScore>=.65&&consistentBands>=6&&badBands>=2&&
+  return renderedScore>=.65&&consistentTiles>=6&&innerConsistentTiles>=2&&
    lastConsistentTile-firstConsistentTile>=requiredTextSpan?.94+(renderedScore-.65)*.1:0;
  }
  internal(int Top,int Bottom)?FindFixedRegions(ManualScrollFrame current,int minimumOverlapRows)
@@ -210,13 +210,13 @@ internal sealed partial class ManualScrollFrame
   for(int stableRows=rows;stableRows>=minimumStableRows;stableRows--)
   {
    int y=fromTop?stableRows:Height-stableRows;
-   if(y<=0||y>=Height)continue;int stable=0,sampled=0;
+   if(y<=0||y>=Height)continue;int different=0,sampled=0;
    for(int x=0;x<right;x+=step)
    {
-    if(Difference(_pixels,((y-1)*Width+x)*4,_pixels,(y*Width+x)*4)>=3)stable++;
+    if(Difference(_pixels,((y-1)*Width+x)*4,_pixels,(y*Width+x)*4)>=3)different++;
     sampled++;
    }
-   if(stable*5>=sampled*4)return stableRows;
+   if(different*5>=sampled*4)return stableRows;
   }
   return rows;
  }

@@ -86,14 +86,14 @@ internal static class TextBackgroundReconstruction
             }
             if (!Solve(normal, coefficients)) return null;
         }
-        var checked0 = 0; var good = 0; var sum = 0.0;
+        var checkedSamples = 0; var good = 0; var sum = 0.0;
         for (var sample = 0; sample < samples.Count; sample += stride)
         {
             var i = samples[sample]; var total = 0.0;
             for (var c = 0; c < 4; c++) { var d = Predict(coefficients, box, i % source.Width, i / source.Width, c) - source.Pixels[i * 4 + c]; total += d * d; }
-            checked0++; if (total < 16) { good++; sum += total; }
+            checkedSamples++; if (total < 16) { good++; sum += total; }
         }
-        return good * 100 >= checked0 * 97 && sum <= good * 6 ? coefficients : null;
+        return good * 100 >= checkedSamples * 97 && sum <= good * 6 ? coefficients : null;
     }
     static bool Solve(Span<double> matrix, double[] coefficients)
     {
@@ -121,11 +121,11 @@ internal static class TextBackgroundReconstruction
     static double Predict(double[] coefficients, PixelRect box, int x, int y, int channel) => coefficients[channel * 3] + coefficients[channel * 3 + 1] * (x - box.X) / box.Width + coefficients[channel * 3 + 2] * (y - box.Y) / box.Height;
     static void FillVerifiedPeriod(PixelImage source, PixelImage result, byte[] mask, byte[] unresolved, PixelRect box, CancellationToken token)
     {
-        var maxX = Math.Clamp(Math.Min(box.Width, box.Height) / 2, 16, 96);
-        var left = Math.Max(0, box.X - maxX);
-        var top = Math.Max(0, box.Y - maxX);
-        var right = Math.Min(source.Width, box.X + box.Width + maxX);
-        var bottom = Math.Min(source.Height, box.Y + box.Height + maxX);
+        var margin = Math.Clamp(Math.Min(box.Width, box.Height) / 2, 16, 96);
+        var left = Math.Max(0, box.X - margin);
+        var top = Math.Max(0, box.Y - margin);
+        var right = Math.Min(source.Width, box.X + box.Width + margin);
+        var bottom = Math.Min(source.Height, box.Y + box.Height + margin);
         var stride = Math.Max(1, (int)Math.Sqrt((double)(right - left) * (bottom - top) / 16384.0));
         for (var axis = 0; axis < 2; axis++)
         {
@@ -192,7 +192,7 @@ internal static class TextBackgroundReconstruction
                         var index = y * source.Width + x;
                         if (unresolved[index] == 0) continue;
                         var opposite = -1;
-                        for (var offset = distance; offset <= maxX && opposite < 0; offset += distance)
+                        for (var offset = distance; offset <= margin && opposite < 0; offset += distance)
                             for (var sign = -1; sign <= 1; sign += 2)
                             {
                                 var ox = x + (axis == 0 ? sign * offset : 0);
