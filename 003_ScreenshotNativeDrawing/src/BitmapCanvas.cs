@@ -33,7 +33,7 @@ internal sealed class NativeVectorPath
         var figures = new List<VectorFigure>();
         List<VectorSegment>? current = null;
         var start = default(ImagePoint);
-        var current2 = default(ImagePoint);
+        var lastControl2 = default(ImagePoint);
         var last = default(ImagePoint);
         var previousWasCubic = false;
 
@@ -87,7 +87,7 @@ internal sealed class NativeVectorPath
                     // point, e.g. last (10,10) and control (6,4) give (14,16); after any non-cubic
                     // segment the current point itself is used.
                     var control1 = previousWasCubic
-                        ? new ImagePoint((2 * last.X) - current2.X, (2 * last.Y) - current2.Y)
+                        ? new ImagePoint((2 * last.X) - lastControl2.X, (2 * last.Y) - lastControl2.Y)
                         : last;
                     var control2 = reader.Point();
                     segment = new VectorSegment(VectorSegmentKind.Cubic, reader.Point(), control1, control2);
@@ -125,7 +125,7 @@ internal sealed class NativeVectorPath
                 // Only a cubic updates this, so the reflection in S never reads a control point
                 // from an older curve once a line or arc intervened, because previousWasCubic is
                 // cleared first.
-                current2 = segment.Control2;
+                lastControl2 = segment.Control2;
             }
         }
 

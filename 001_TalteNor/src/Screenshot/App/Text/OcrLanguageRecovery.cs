@@ -80,18 +80,18 @@ internal static class OcrLanguageRecovery
         }
         var threshold = Math.Max(4, Math.Min(12, source.Width / 100));
         var start = -1;
-        var gap = 0;
+        var end = 0;
         for (var y = 0; y < source.Height; y++)
         {
-            if (start >= 0 && mergedBaselines.Contains(y)) { bands.Add((start, gap)); start = -1; }
+            if (start >= 0 && mergedBaselines.Contains(y)) { bands.Add((start, end)); start = -1; }
             if (columns[y] >= threshold)
             {
-                if (start >= 0 && y - gap > 3) { bands.Add((start, gap)); start = -1; }
+                if (start >= 0 && y - end > 3) { bands.Add((start, end)); start = -1; }
                 start = start < 0 ? y : start;
-                gap = y + 1;
+                end = y + 1;
             }
         }
-        if (start >= 0) bands.Add((start, gap));
+        if (start >= 0) bands.Add((start, end));
         var textBands = bands
             .Where(band => band.Bottom - band.Top >= 6)
             .Select(band => (band.Top, band.Bottom,
@@ -253,12 +253,12 @@ internal static class OcrLanguageRecovery
             reading.CharScores.Average() < minimumConfidence || text.Count(character =>
                 script == OcrLanguageScript.Cyrillic ? IsCyrillic(character) : IsHangul(character)) < minimumScriptCharacters)
             return null;
-        var script_characters = reading.Chars.Select((value, index) => (Value: value, Score: reading.CharScores[index]))
+        var scriptScores = reading.Chars.Select((value, index) => (Value: value, Score: reading.CharScores[index]))
             .Where(pair => pair.Value.Any(character =>
                 script == OcrLanguageScript.Cyrillic ? IsCyrillic(character) : IsHangul(character)))
             .Select(pair => pair.Score).ToArray();
-        if (script_characters.Length < minimumScriptCharacters || script_characters.Average() < minimumConfidence ||
-            script_characters.Count(score => score >= Math.Min(0.8f, minimumConfidence)) < script_characters.Length * 0.75)
+        if (scriptScores.Length < minimumScriptCharacters || scriptScores.Average() < minimumConfidence ||
+            scriptScores.Count(score => score >= Math.Min(0.8f, minimumConfidence)) < scriptScores.Length * 0.75)
             return null;
         var consumed = candidate.PrimaryIndices.Where(index => index >= 0 && index < primary.Regions.Count).ToArray();
         var replacedText = string.Concat(consumed.Select(index => primary.Regions[index].Text));
@@ -268,7 +268,7 @@ internal static class OcrLanguageRecovery
         text = Regex.Replace(text, @"^([-*+])\s*(\[[xX ]?\])\s*(?=\S)", "$1 $2 ", RegexOptions.CultureInvariant);
         if (text.Count(character => !char.IsWhiteSpace(character)) < candidate.InkGroups * 0.45)
             return null;
-        score = script_characters.Average() * Math.Min(1, script_characters.Length / Math.Max(3, candidate.InkGroups * 0.5f));
+        score = scriptScores.Average() * Math.Min(1, scriptScores.Length / Math.Max(3, candidate.InkGroups * 0.5f));
         return text;
     }
 
@@ -280,18 +280,18 @@ internal static class OcrLanguageRecovery
             region.X - candidate.Bounds.Left > candidate.Bounds.Height ||
             region.Width > Math.Min(candidate.Bounds.Width * 0.2, region.Height * 3))
             return false;
-        var lowercasePrefix = Regex.Match(reading, "^[A-Za-z]+", RegexOptions.CultureInvariant).Value;
-        return lowercasePrefix.Length > 0 && lowercasePrefix.Length < text.Length &&
-            text.StartsWith(lowercasePrefix, StringComparison.Ordinal);
+        var letterPrefix = Regex.Match(reading, "^[A-Za-z]+", RegexOptions.CultureInvariant).Value;
+        return letterPrefix.Length > 0 && letterPrefix.Length < text.Length &&
+            text.StartsWith(letterPrefix, StringComparison.Ordinal);
     }
 
     private static bool KeepsKnownLiterals(string original, string candidate, string reliableAscii)
     {
         // Korean OCR may replace decorations, but it must not damage the literals likely to be quoted later.
         var originalNumbers = Regex.Matches(original, @"\d+(?::\d*)+|\d+(?:\.\d+)*", RegexOptions.CultureInvariant).Select(match => match.Value).ToArray();
-        var translatedNumbers = Regex.Matches(candidate, @"\d+(?::\d*)+|\d+(?:\.\d+)*", RegexOptions.CultureInvariant).Select(match => match.Value).ToArray();
-        if (originalNumbers.Length != 0 && (originalNumbers.Length != translatedNumbers.Length ||
-            originalNumbers.Where((number, index) => number != translatedNumbers[index] && !ExpandsIncompleteTime(number, translatedNumbers[index])).Any()))
+        var candidateNumbers = Regex.Matches(candidate, @"\d+(?::\d*)+|\d+(?:\.\d+)*", RegexOptions.CultureInvariant).Select(match => match.Value).ToArray();
+        if (originalNumbers.Length != 0 && (originalNumbers.Length != candidateNumbers.Length ||
+            originalNumbers.Where((number, index) => number != candidateNumbers[index] && !ExpandsIncompleteTime(number, candidateNumbers[index])).Any()))
             return false;
         string Compact(string text) => string.Concat(text.Where(character => !char.IsWhiteSpace(character)));
         var originalText = Compact(original);
@@ -401,17 +401,17 @@ internal static class OcrLanguageRecovery
         var step = Math.Max(1, source.Width / 64);
         for (var y = Math.Max(1, source.Height / 4); y < Math.Min(source.Height - 1, (source.Height * 3 + 3) / 4); y++)
         {
-            var rows = new Dictionary<(byte Red, byte Green, byte Blue), (int Count, SKColor Color)>();
+            var rowBuckets = new Dictionary<(byte Red, byte Green, byte Blue), (int Count, SKColor Color)>();
             for (var x = 1; x < source.Width - 1; x += step)
             {
                 var color = source.GetPixel(x, y);
                 var key = ((byte)(color.Red / 16), (byte)(color.Green / 16), (byte)(color.Blue / 16));
-                var current = rows.GetValueOrDefault(key);
-                rows[key] = (current.Count + 1, color);
+                var current = rowBuckets.GetValueOrDefault(key);
+                rowBuckets[key] = (current.Count + 1, color);
             }
-            if (rows.Count == 0) continue;
+            if (rowBuckets.Count == 0) continue;
             // Count each row's dominant bucket once so a text-heavy row cannot dominate long surface rows.
-            var dominant = rows.MaxBy(pair => pair.Value.Count);
+            var dominant = rowBuckets.MaxBy(pair => pair.Value.Count);
             var aggregate = counts.GetValueOrDefault(dominant.Key);
             counts[dominant.Key] = (aggregate.Count + 1, dominant.Value.Color);
         }

@@ -330,10 +330,10 @@ internal static class PosterOcrRecovery
                 var cost = Math.Abs(y - expected) * 0.5;
                 for (var x = column.Left + 2; x < column.Right - 2; x++)
                 {
-                    var upper = source.GetPixel(x, y);
-                    var lower = source.GetPixel(x + 1, y);
-                    cost += Math.Max(0, Math.Abs(upper.Red - lower.Red) + Math.Abs(upper.Green - lower.Green)
-                        + Math.Abs(upper.Blue - lower.Blue) - 60);
+                    var left = source.GetPixel(x, y);
+                    var right = source.GetPixel(x + 1, y);
+                    cost += Math.Max(0, Math.Abs(left.Red - right.Red) + Math.Abs(left.Green - right.Green)
+                        + Math.Abs(left.Blue - right.Blue) - 60);
                 }
                 if (cost < best) { best = cost; cuts[index] = y; }
             }

@@ -38,12 +38,12 @@ internal static class VerticalOcrRecovery
                 attempts++;
                 // The estimate comes first and then its neighbours, so a count of 5 tries 5, 4 and
                 // 6; the first accepted result wins through the break.
-                foreach (var multiplier in new[] { count, count - 1, count + 1 })
+                foreach (var slices in new[] { count, count - 1, count + 1 })
                 {
                     // The neighbours of a valid estimate can fall outside the 2 to 12 range or the
                     // 1600-pixel width cap that TryGetColumn enforced.
-                    if (multiplier is < 2 or > 12 || column.Width * multiplier > 1600) continue;
-                    using var strip = Reflow(source, column, multiplier);
+                    if (slices is < 2 or > 12 || column.Width * slices > 1600) continue;
+                    using var strip = Reflow(source, column, slices);
                     var stripOptions = options with
                     {
                         ImgResize = Math.Max(strip.Width, strip.Height),
@@ -52,13 +52,13 @@ internal static class VerticalOcrRecovery
                     };
                     var blocks = engine.Detect(strip, stripOptions).TextBlocks;
                     token.ThrowIfCancellationRequested();
-                    if (strip.Height > 128 && !(blocks is [var first] && IsBetterColumn(original, first, multiplier)))
+                    if (strip.Height > 128 && !(blocks is [var first] && IsBetterColumn(original, first, slices)))
                     {
                         using var scaled = strip.Resize(new SKImageInfo((int)Math.Round(strip.Width * 128d / strip.Height), 128),
                             new SKSamplingOptions(SKFilterMode.Linear));
                         var scaledBlocks = engine.Detect(scaled, stripOptions with { ImgResize = scaled.Width }).TextBlocks;
                         token.ThrowIfCancellationRequested();
-                        if (scaledBlocks is [var scaledCandidate] && IsBetterColumn(original, scaledCandidate, multiplier))
+                        if (scaledBlocks is [var scaledCandidate] && IsBetterColumn(original, scaledCandidate, slices))
                         {
                             // Scales word boxes back to strip coordinates so MapCharacter sees one
                             // pixel space: with a 200×160 strip scaled to 160×128, X 80 becomes
@@ -70,7 +70,7 @@ internal static class VerticalOcrRecovery
                             blocks = scaledBlocks;
                         }
                     }
-                    if (blocks is [var candidate] && IsBetterColumn(original, candidate, multiplier))
+                    if (blocks is [var candidate] && IsBetterColumn(original, candidate, slices))
                     {
                         // Text and scores come from the strip, while the box and box score stay
                         // the original's, so the block keeps its place in the screenshot.
@@ -84,7 +84,7 @@ internal static class VerticalOcrRecovery
                             BoxScore = original.BoxScore
                         };
                         // Rewrites each word's points in place.
-                        foreach (var word in updated.WordResults ?? []) MapCharacter(word.BoxPoints, column, multiplier, strip.Height);
+                        foreach (var word in updated.WordResults ?? []) MapCharacter(word.BoxPoints, column, slices, strip.Height);
                         break;
                     }
                 }
