@@ -89,35 +89,35 @@ public static class CustomThemePaletteBuilder
         var textContrastTarget = isDark ? white : black;
 
         // Base surfaces are tinted by the accent in proportion to its opacity.
-        var windowBase = Tint(isDark ? "#141923" : "#F3F5F9", accent, 0.045 * accentOpacity);
-        var sidebarBase = Tint(isDark ? "#19212D" : "#EDF1F6", accent, 0.055 * accentOpacity);
-        var glassBase = Tint(isDark ? "#1B2432" : "#E8EDF4", accent, 0.060 * accentOpacity);
-        var inputBase = Tint(isDark ? "#202A38" : "#EFF2F7", accent, 0.060 * accentOpacity);
+        var windowStart = Tint(isDark ? "#141923" : "#F3F5F9", accent, 0.045 * accentOpacity);
+        var windowEnd = Tint(isDark ? "#19212D" : "#EDF1F6", accent, 0.055 * accentOpacity);
+        var sidebarStart = Tint(isDark ? "#1B2432" : "#E8EDF4", accent, 0.060 * accentOpacity);
+        var sidebarEnd = Tint(isDark ? "#202A38" : "#EFF2F7", accent, 0.060 * accentOpacity);
         var panelStart = Tint(isDark ? "#202835" : "#FCFDFE", accent, 0.025 * accentOpacity);
         var panelEnd = Tint(isDark ? "#252F3E" : "#F5F7FA", accent, 0.025 * accentOpacity);
-        var windowEnd = Tint(isDark ? "#171E29" : "#FFFFFF", accent, 0.012 * accentOpacity);
-        var sidebarEnd = Tint(isDark ? "#1B2431" : "#FAFBFD", accent, 0.012 * accentOpacity);
-        var selected = Rgb.Mix(panelStart, accent, (isDark ? 0.14 : 0.07) * accentOpacity);
-        var hover = Rgb.Mix(panelStart, accent, (isDark ? 0.19 : 0.13) * accentOpacity);
-        var pressed = Rgb.Mix(panelStart, accent, (isDark ? 0.18 : 0.10) * accentOpacity);
-        var separator = Rgb.Mix(panelStart, accent, (isDark ? 0.12 : 0.06) * accentOpacity);
-        var tooltip = Rgb.Mix(panelEnd, accent, 0.08 * accentOpacity);
+        var inputStart = Tint(isDark ? "#171E29" : "#FFFFFF", accent, 0.012 * accentOpacity);
+        var inputEnd = Tint(isDark ? "#1B2431" : "#FAFBFD", accent, 0.012 * accentOpacity);
+        var hover = Rgb.Mix(panelStart, accent, (isDark ? 0.14 : 0.07) * accentOpacity);
+        var pressed = Rgb.Mix(panelStart, accent, (isDark ? 0.19 : 0.13) * accentOpacity);
+        var selectedBackground = Rgb.Mix(panelStart, accent, (isDark ? 0.18 : 0.10) * accentOpacity);
+        var accentMuted = Rgb.Mix(panelStart, accent, (isDark ? 0.12 : 0.06) * accentOpacity);
+        var warmAccent = Rgb.Mix(panelEnd, accent, 0.08 * accentOpacity);
 
         Rgb[] surfaces =
         [
-            windowBase,
-            sidebarBase,
-            glassBase,
-            inputBase,
+            windowStart,
+            windowEnd,
+            sidebarStart,
+            sidebarEnd,
             panelStart,
             panelEnd,
-            windowEnd,
-            sidebarEnd,
-            selected,
+            inputStart,
+            inputEnd,
             hover,
             pressed,
-            separator,
-            tooltip
+            selectedBackground,
+            accentMuted,
+            warmAccent
         ];
 
         var primary = Readable(Rgb.Parse(isDark ? "#E9EEF6" : "#243143"), surfaces, textContrastTarget, 7.0);
@@ -133,44 +133,44 @@ public static class CustomThemePaletteBuilder
             surfaces,
             textContrastTarget,
             MinimumOutlineContrast);
-        var border = Rgb.Mix(panelEnd, neutralBorder, 0.42);
-        var subtleBorder = Rgb.Mix(panelEnd, neutralBorder, 0.35);
+        var subtleBorder = Rgb.Mix(panelEnd, neutralBorder, 0.42);
+        var separator = Rgb.Mix(panelEnd, neutralBorder, 0.35);
 
         // Accent fills take black or white, whichever keeps the better worst-case contrast.
         var accentFills = surfaces.Select(background => Rgb.Mix(background, accent, accentOpacity)).ToArray();
         var worstContrastWithBlack = accentFills.Select(background => Contrast(black, background)).Min();
         var worstContrastWithWhite = accentFills.Select(background => Contrast(white, background)).Min();
-        var acceptor = worstContrastWithBlack >= worstContrastWithWhite ? black : white;
+        var accentForeground = worstContrastWithBlack >= worstContrastWithWhite ? black : white;
 
         return new CustomThemePalette(
             isDark,
-            windowBase.Hex,
-            sidebarBase.Hex,
-            windowBase.Hex,
-            sidebarBase.Hex,
-            glassBase.Hex,
-            inputBase.Hex,
+            windowStart.Hex,
+            windowEnd.Hex,
+            windowStart.Hex,
+            windowEnd.Hex,
+            sidebarStart.Hex,
+            sidebarEnd.Hex,
             panelStart.Hex,
             panelEnd.Hex,
-            windowEnd.Hex,
-            sidebarEnd.Hex,
+            inputStart.Hex,
+            inputEnd.Hex,
             normalized,
             normalized,
             neutralBorder.Hex,
-            border.Hex,
+            subtleBorder.Hex,
             primary.Hex,
             secondary.Hex,
             selectedText.Hex,
-            subtleBorder.Hex,
+            separator.Hex,
             panelStart.Hex,
             primary.Hex,
-            tooltip.Hex,
-            acceptor.Hex,
+            warmAccent.Hex,
+            accentForeground.Hex,
             accentText.Hex,
-            separator.Hex,
-            selected.Hex,
+            accentMuted.Hex,
             hover.Hex,
             pressed.Hex,
+            selectedBackground.Hex,
             selectedText.Hex,
             focus.Hex);
     }

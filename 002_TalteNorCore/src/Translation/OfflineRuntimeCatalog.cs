@@ -19,7 +19,7 @@ public static class OfflineRuntimeCatalog
             $"TalteNor-Llama-b10809-mac-{architecture}.zip",
             size,
             hash,
-            [$"https://github.com/example-user/example-app/releases/download/translation-runtime-v1/TalteNor-Llama-b10809-mac-{architecture}.zip"],
+            [$"https://github.com/example-user/example-app/releases/download/{DistributionTag}/TalteNor-Llama-b10809-mac-{architecture}.zip"],
             128L << 20,
             ["llama-b10809/llama-server", "llama-b10809/libllama-server-impl.dylib", "llama-b10809/libllama.dylib", "llama-b10809/libggml.dylib"]);
 

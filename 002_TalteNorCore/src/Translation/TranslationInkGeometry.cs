@@ -73,8 +73,8 @@ public static class TranslationInkGeometry
         if (inkHeight < 5) return region;
         var segments = runs.Where(item => item.End - item.Start >= inkHeight * 0.65).ToArray();
         double expectedWidth = region.Text.Sum(character => character >= 0x2e80 && character <= 0xffef ? inkHeight : char.IsWhiteSpace(character) ? inkHeight * 0.3 : inkHeight * 0.5);
-        int activeColumn = right - left;
-        if (segments.Length >= 2 && expectedWidth > activeColumn * 1.25)
+        int columnCount = right - left;
+        if (segments.Length >= 2 && expectedWidth > columnCount * 1.25)
         {
             anchor = (segments[0].Start, segments[^1].End);
             inkHeight = segments.Select(item => item.End - item.Start).Order().ElementAt(segments.Length / 2);
