@@ -4,7 +4,7 @@ namespace Screenshot.Native.Drawing;
 
 /// <summary>
 /// Represents the converted, parametric form (center-parameterized
-/// form) of an elliptical arc (<see cref="VectorSegment.EllipticalArc"/>).
+/// form) of an elliptical arc (<see cref="VectorSegmentKind.Arc"/>).
 /// </summary>
 /// <param name="Center">The center of the detected SVG ellipse.</param>
 /// <param name="RadiusX">The X radius of the ellipse.</param>
@@ -17,7 +17,7 @@ namespace Screenshot.Native.Drawing;
 /// <remarks>
 /// <para>
 /// SVG represents an elliptical arc using a start point, an end point, radii and flags
-/// (<see cref="VectorSegment.EllipticalArc"/>). Drawing APIs are usually easier to use with
+/// (<see cref="VectorSegmentKind.Arc"/>). Drawing APIs are usually easier to use with
 /// the "center" parameterized form, which describes the ellipse's center, radii and rotation,
 /// and the start angle and sweep angle along the ellipse.
 /// </para>
@@ -38,20 +38,20 @@ internal readonly record struct CenterArc(
 
 /// <summary>
 /// Provides a static logic helper class, responsible for converting elliptical arcs from
-/// <see cref="VectorSegment.EllipticalArc"/> into center-parameterized form, which represents
+/// <see cref="VectorSegmentKind.Arc"/> into center-parameterized form, which represents
 /// the arc's center, radii and rotation along with the start angle and sweep angle along the arc.
 /// </summary>
 internal static class EllipticalArc
 {
     /// <summary>
     /// Converts an elliptical arc segment, specifically an instance of
-    /// <see cref="VectorSegment.EllipticalArc"/> represented in endpoint parameterized form,
+    /// <see cref="VectorSegmentKind.Arc"/> represented in endpoint parameterized form,
     /// to center parameterized form (<see cref="CenterArc"/>).
     /// </summary>
     /// <param name="from">The starting point of the arc.</param>
     /// <param name="arc">
     /// The segment representing the arc, specifically an instance of
-    /// <see cref="VectorSegment.EllipticalArc"/>.
+    /// <see cref="VectorSegmentKind.Arc"/>.
     /// </param>
     /// <returns>
     /// The converted ellipse and the start and sweep angles along it, or <c>null</c> if the
