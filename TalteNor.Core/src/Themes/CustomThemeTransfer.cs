@@ -13,13 +13,13 @@ public static class CustomThemeTransfer {
     private static readonly HashSet<string> Fields=new(["id","name","isDark","accentHex","colors"],StringComparer.OrdinalIgnoreCase);
     private static readonly HashSet<string> Roles=new(CustomThemeColors.Roles,StringComparer.OrdinalIgnoreCase);
 
-    public static bool ContainsThemes(JsonObject settings)=>ThemeNode(settings,out _);
+    public static bool ContainsThemes(JsonObject settings)=>TryGetThemeNode(settings,out _);
 
     public static JsonObject Export(IEnumerable<CustomThemeDefinition> themes)
         =>new(){[PropertyName]=JsonSerializer.SerializeToNode(Validate(themes),Json)};
 
     public static CustomThemeDefinition[] Read(JsonObject settings) {
-        if(!ThemeNode(settings,out var node))throw new CustomThemeTransferException(CustomThemeTransferFailure.MissingThemes);
+        if(!TryGetThemeNode(settings,out var node))throw new CustomThemeTransferException(CustomThemeTransferFailure.MissingThemes);
         if(node is not JsonArray array)throw new CustomThemeTransferException(CustomThemeTransferFailure.InvalidTheme);
         if(array.Count>MaximumThemes)throw new CustomThemeTransferException(CustomThemeTransferFailure.TooManyThemes);
         var themes=new List<CustomThemeDefinition>();
@@ -70,7 +70,7 @@ public static class CustomThemeTransfer {
         return result.ToArray();
     }
 
-    private static bool ThemeNode(JsonObject settings,out JsonNode? node) {
+    private static bool TryGetThemeNode(JsonObject settings,out JsonNode? node) {
         var matches=settings.Where(pair=>pair.Key.Equals(PropertyName,StringComparison.OrdinalIgnoreCase)).ToArray();
         if(matches.Length>1)throw new CustomThemeTransferException(CustomThemeTransferFailure.UnsupportedFields);
         node=matches.Length==1?matches[0].Value:null;return matches.Length==1;
